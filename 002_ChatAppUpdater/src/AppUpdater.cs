@@ -14,15 +14,18 @@ namespace ChatAppUpdater
         public static void CheckUpdate(Application process)
         {
             AutoUpdater.CheckForUpdateEvent += AutoUpdater_CheckForUpdateEvent;
-            AutoUpdater.Start("http://download.updates.example/SmIntegrationPackage/versioncontrol.xml");
-
-            while (exitApp)
+            // The check ends after Start returns, so the flag is read once the handler above has set it.
+            AutoUpdater.CheckForUpdateEvent += args =>
             {
-                process.Dispatcher.Invoke(() =>
+                if (exitApp)
                 {
-                    (process as Application)?.Shutdown();
-                });
-            }
+                    process.Dispatcher.Invoke(() =>
+                    {
+                        (process as Application)?.Shutdown();
+                    });
+                }
+            };
+            AutoUpdater.Start("https://download.updates.example/SmIntegrationPackage/versioncontrol.xml");
         }
 
         private static void AutoUpdater_CheckForUpdateEvent(UpdateInfoEventArgs args)

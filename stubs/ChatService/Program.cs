@@ -122,6 +122,7 @@ app.Map("/app/{key}", async (HttpContext context) =>
             var result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
             if (result.MessageType == WebSocketMessageType.Close)
             {
+                await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
                 break;
             }
 

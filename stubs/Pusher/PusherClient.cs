@@ -1,6 +1,7 @@
 // Stand-in for the PusherClient package: subscribes to channels over Pusher's WebSocket protocol at
 // /app/{appKey} and hands each event to the listeners bound to it. It reaches PUSHER_HOST
-// (host:port, plain ws) when that is set. Messages are received on a thread of its own.
+// (host:port, plain ws) when that is set. Messages are received on a thread of its own, until
+// DisconnectAsync closes the connection.
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -104,6 +105,14 @@ namespace PusherClient
             return await channel.Subscribed.Task.ConfigureAwait(false);
         }
 
+        public async Task DisconnectAsync()
+        {
+            if (socket.State == WebSocketState.Open)
+            {
+                await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None).ConfigureAwait(false);
+            }
+        }
+
         private async Task ReceiveLoopAsync()
         {
             try
@@ -131,7 +140,11 @@ namespace PusherClient
             }
             catch (Exception e)
             {
-                Error?.Invoke(this, new PusherException(e.Message));
+                // A connection that DisconnectAsync closed ends without an error.
+                if (socket.State != WebSocketState.Closed)
+                {
+                    Error?.Invoke(this, new PusherException(e.Message));
+                }
             }
             ConnectionStateChanged?.Invoke(this, ConnectionState.Disconnected);
         }

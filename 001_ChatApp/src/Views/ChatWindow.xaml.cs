@@ -67,16 +67,17 @@ namespace ChatApp.Views
                 {
                 });
             };
+            // Closing the window, by logout or at the end of the session, closes the connection too,
+            // so no more events reach the closed window.
+            Closed += async (sender, e) => await pusher.DisconnectAsync();
 
             // Because the constructor calls this async void method without awaiting, the
             // constructor returns before the connection opens. Exceptions thrown here are not
             // caught by the caller.
             await pusher.ConnectAsync();
-            // The subscription task is blocked on with Wait, so this method only continues once
-            // the channel exists, and Bind below never sees a null channel.
-            var subs = pusher.SubscribeAsync(channelName);
-            subs.Wait();
-            channel = subs.Result;
+            // The subscription is awaited, so this method only continues once the channel exists,
+            // and Bind below never sees a null channel, while the window stays responsive.
+            channel = await pusher.SubscribeAsync(channelName);
             channel.Bind("new_message", data =>
             {
                 var messageData = JsonConvert.DeserializeObject<MessageModel>(data.Data);

@@ -140,10 +140,10 @@ namespace ChatApp.Views
         /// </summary>
         private async Task GetOldChatRequests()
         {
+            dynamic requests = await ChatManagementHelper.GetOldChatRequests();
+
             if(missedChatRequests.Count > 0)
                 missedChatRequests.Clear();
-
-            dynamic requests = await ChatManagementHelper.GetOldChatRequests();
 
             if (requests == null)
             {
@@ -174,16 +174,17 @@ namespace ChatApp.Views
 
         }
         /// <summary>
-        /// The list is cleared before the request is made, so if the call returns null or an empty
+        /// The list is cleared once the request returns, right before the rows are added, so two
+        /// refreshes that overlap do not both add their rows; if the call returns null or an empty
         /// list the grid stays empty until the next tick instead of keeping stale rows.
         /// </summary>
         private async Task GetChatRequests()
         {
+            dynamic requests = await ChatManagementHelper.GetChatRequests();
+
             // Her seferinde data silsin
             if (chatRequests.Count > 0)
                 chatRequests.Clear();
-
-            dynamic requests = await ChatManagementHelper.GetChatRequests();
 
             if (requests == null)
             {
@@ -221,10 +222,10 @@ namespace ChatApp.Views
         /// </summary>
         private async Task GetUserList()
         {
+            dynamic userList = await ChatManagementHelper.GetUserList();
+
             if(users.Count > 0)
                 users.Clear();
-
-            dynamic userList = await ChatManagementHelper.GetUserList();
 
             if (userList == null)
             {
@@ -255,8 +256,7 @@ namespace ChatApp.Views
 
 
         /// <summary>
-        /// Opens a chat only for a selected row; a row with no channel name or topic throws instead
-        /// of opening a window.
+        /// Opens a chat only for a selected row; a row with no channel name or topic opens no window.
         /// </summary>
         private void ChatRequestsGrid_MouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
@@ -265,12 +265,12 @@ namespace ChatApp.Views
             {
                 if (string.IsNullOrEmpty(selectedRequest.ChannelName))
                 {
-                    throw new ArgumentNullException(nameof(selectedRequest.ChannelName));
+                    return;
                 }
 
                 if (string.IsNullOrEmpty(selectedRequest.SelectedTopic))
                 {
-                    throw new ArgumentNullException(nameof(selectedRequest.SelectedTopic));
+                    return;
                 }
 
                 ChatWindow childWindow = new ChatWindow(selectedRequest.ChannelName, selectedRequest.SelectedTopic, _chatUser);
