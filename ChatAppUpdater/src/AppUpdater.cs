@@ -11,7 +11,7 @@ namespace ChatAppUpdater
     {
         private static bool exitApp;
 
-        public static void CheckUpdate(Application process)
+        public static void CheckUpdate(Application application)
         {
             AutoUpdater.CheckForUpdateEvent += AutoUpdater_CheckForUpdateEvent;
             // The check ends after Start returns, so the flag is read once the handler above has set it.
@@ -19,9 +19,9 @@ namespace ChatAppUpdater
             {
                 if (exitApp)
                 {
-                    process.Dispatcher.Invoke(() =>
+                    application.Dispatcher.Invoke(() =>
                     {
-                        (process as Application)?.Shutdown();
+                        application.Shutdown();
                     });
                 }
             };

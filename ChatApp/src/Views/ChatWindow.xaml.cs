@@ -170,11 +170,11 @@ namespace ChatApp.Views
                 dynamic replyData = JsonConvert.DeserializeObject<List<dynamic>>(requestResult.data);
                 if (replyData != null)
                 {
-                    foreach (var login in replyData)
+                    foreach (var reply in replyData)
                     {
                         // Each reply entry is read by this fixed key. An entry without it throws
                         // here, and the entries after it are never added.
-                        predefinedMessages.Add(login["f644c70c-dc0b-442c-acc5-32df15fe4abb"].ToString());
+                        predefinedMessages.Add(reply["f644c70c-dc0b-442c-acc5-32df15fe4abb"].ToString());
                     }
                 }
             }

@@ -238,14 +238,14 @@ namespace ChatApp.Views
             }
 
             // Gelen kullanıcı listesini arayüzde göster
-            foreach (var chatRequest in userList)
+            foreach (var user in userList)
             {
                 Dispatcher.Invoke(() =>
                 {
                     users.Add(new UserModel
                     {
-                        FullName = chatRequest.fullName,
-                        IsOnline = chatRequest.isOnline,
+                        FullName = user.fullName,
+                        IsOnline = user.isOnline,
                     });
                 });
 
