@@ -35,7 +35,7 @@ namespace ChatApp.Controllers
         {
             // Every message goes out as the "new_message" event; subscribers must bind to that
             // exact name.
-            var result = await this.pusher.TriggerAsync(this.channelName, "new_message", model);
+            await this.pusher.TriggerAsync(this.channelName, "new_message", model);
         }
     }
 }

@@ -33,7 +33,7 @@ namespace ChatApp.Views
                 return;
             }
 
-            if (iFrameHelper is null == false)
+            if (iFrameHelper != null)
             {
                 dynamic requestResult = await iFrameHelper.LoginAsync(username, password);
 
